@@ -183,8 +183,12 @@ namespace TalvoNix.Model.Client.Plugin
             if (sObjects == null)
                 return;
 
+            bool clearPrevious = true;
             foreach (CostItem ci in sObjects.OfType<CostItem>())
-                SelectCostItemInModel(ci, true);
+            {
+                SelectCostItemInModel(ci, clearPrevious);
+                clearPrevious = false;
+            }
         }
 
         private void SelectCostItemInModel(CostItem ci, bool clearPrevious)
