@@ -104,6 +104,10 @@ public class ModelConnectorTests : IDisposable
     // The rows of the sync form: check box, CBS, description, model quantity, estimate quantity, units.
     static List<DataGridViewRow> SyncRows(Form form) => form.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().ToList();
 
+    static DataGridViewRow SyncRow(Form form, string cbs) => SyncRows(form).Single(row => (string)row.Cells[1].Value == cbs);
+
+    static string[] Texts(DataGridViewRow row) => row.Cells.Cast<DataGridViewCell>().Skip(1).Select(cell => (string)cell.Value).ToArray();
+
     static void Press(Form form, DialogResult result) => ((Button)(result == DialogResult.OK ? form.AcceptButton : form.CancelButton)).PerformClick();
 
     [Fact]
@@ -177,17 +181,17 @@ public class ModelConnectorTests : IDisposable
     public void SyncModelQuantities_SetsTheCheckedItemsToTheModelQuantity()
     {
         StartModel();
-        List<string[]> listed = null;
+        string[] listed = null;
         mOnModal = form =>
         {
-            List<DataGridViewRow> rows = SyncRows(form);
-            listed = rows.Select(row => row.Cells.Cast<DataGridViewCell>().Skip(1).Select(cell => (string)cell.Value).ToArray()).ToList();
-            rows.First(row => (string)row.Cells[1].Value == "10.10").Cells[0].Value = true;
+            DataGridViewRow row = SyncRow(form, "10.10");
+            listed = Texts(row);
+            row.Cells[0].Value = true;
             Press(form, DialogResult.OK);
         };
         Click(Button<Button>("btnSyncModelQuantities"));
 
-        Assert.Equal(new[] { "10.10", "Excavation", "530", "500", "CY" }, listed[0]);
+        Assert.Equal(new[] { "10.10", "Excavation", "530", "500", "CY" }, listed);
         Assert.Equal(530, Item("10.10").TakeOffQuantity);
         Assert.Equal(530.0, Grid.Rows[1].Cells[2].Value);
         Assert.Equal(300, Item("10.20").TakeOffQuantity);
@@ -198,19 +202,22 @@ public class ModelConnectorTests : IDisposable
     {
         StartModel();
         double[] before = mJob.CostItems.Select(ci => ci.TakeOffQuantity).ToArray();
-        string[] missing = null;
-        DialogResult answer = DialogResult.Cancel;
         mOnModal = form =>
         {
-            List<DataGridViewRow> rows = SyncRows(form);
-            DataGridViewRow row40 = rows.Single(row => (string)row.Cells[1].Value == "40.10");
-            missing = row40.Cells.Cast<DataGridViewCell>().Skip(1).Select(cell => (string)cell.Value).ToArray();
-            foreach (DataGridViewRow row in answer == DialogResult.Cancel ? rows : new List<DataGridViewRow> { row40 })
+            foreach (DataGridViewRow row in SyncRows(form))
                 row.Cells[0].Value = true;
-            Press(form, answer);
+            Press(form, DialogResult.Cancel);
         };
         Click(Button<Button>("btnSyncModelQuantities"));
-        answer = DialogResult.OK;
+
+        string[] missing = null;
+        mOnModal = form =>
+        {
+            DataGridViewRow row = SyncRow(form, "40.10");
+            missing = Texts(row);
+            row.Cells[0].Value = true;
+            Press(form, DialogResult.OK);
+        };
         Click(Button<Button>("btnSyncModelQuantities"));
 
         Assert.Equal(new[] { "40.10", "", "9600", "", "SF" }, missing);
@@ -240,11 +247,11 @@ public class ModelConnectorTests : IDisposable
         string[] synced = null;
         mOnModal = form =>
         {
-            synced = SyncRows(form).Select(row => (string)row.Cells[1].Value + "=" + (string)row.Cells[3].Value).ToArray();
+            synced = Texts(SyncRow(form, "20.20.20"));
             Press(form, DialogResult.Cancel);
         };
         Click(Button<Button>("btnSyncModelQuantities"));
-        Assert.Contains("20.20.20=11800", synced);
+        Assert.Equal(new[] { "20.20.20", "Elevated Slab", "11800", "11000", "SF" }, synced);
     }
 
     [Fact]
