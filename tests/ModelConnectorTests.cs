@@ -108,6 +108,21 @@ public class ModelConnectorTests : IDisposable
 
     static string[] Texts(DataGridViewRow row) => row.Cells.Cast<DataGridViewCell>().Skip(1).Select(cell => (string)cell.Value).ToArray();
 
+    // Syncs with the model, checking the row of that CBS in the sync form and pressing OK; returns that row's texts.
+    string[] SyncChecking(string cbs)
+    {
+        string[] texts = null;
+        mOnModal = form =>
+        {
+            DataGridViewRow row = SyncRow(form, cbs);
+            texts = Texts(row);
+            row.Cells[0].Value = true;
+            Press(form, DialogResult.OK);
+        };
+        Click(Button<Button>("btnSyncModelQuantities"));
+        return texts;
+    }
+
     static void Press(Form form, DialogResult result) => ((Button)(result == DialogResult.OK ? form.AcceptButton : form.CancelButton)).PerformClick();
 
     [Fact]
@@ -181,17 +196,7 @@ public class ModelConnectorTests : IDisposable
     public void SyncModelQuantities_SetsTheCheckedItemsToTheModelQuantity()
     {
         StartModel();
-        string[] listed = null;
-        mOnModal = form =>
-        {
-            DataGridViewRow row = SyncRow(form, "10.10");
-            listed = Texts(row);
-            row.Cells[0].Value = true;
-            Press(form, DialogResult.OK);
-        };
-        Click(Button<Button>("btnSyncModelQuantities"));
-
-        Assert.Equal(new[] { "10.10", "Excavation", "530", "500", "CY" }, listed);
+        Assert.Equal(new[] { "10.10", "Excavation", "530", "500", "CY" }, SyncChecking("10.10"));
         Assert.Equal(530, Item("10.10").TakeOffQuantity);
         Assert.Equal(530.0, Grid.Rows[1].Cells[2].Value);
         Assert.Equal(300, Item("10.20").TakeOffQuantity);
@@ -210,17 +215,7 @@ public class ModelConnectorTests : IDisposable
         };
         Click(Button<Button>("btnSyncModelQuantities"));
 
-        string[] missing = null;
-        mOnModal = form =>
-        {
-            DataGridViewRow row = SyncRow(form, "40.10");
-            missing = Texts(row);
-            row.Cells[0].Value = true;
-            Press(form, DialogResult.OK);
-        };
-        Click(Button<Button>("btnSyncModelQuantities"));
-
-        Assert.Equal(new[] { "40.10", "", "9600", "", "SF" }, missing);
+        Assert.Equal(new[] { "40.10", "", "9600", "", "SF" }, SyncChecking("40.10"));
         Assert.Equal(before, mJob.CostItems.Select(ci => ci.TakeOffQuantity).ToArray());
         Assert.Contains("Unable to load CostItem: 40.10", Log.ToString());
     }
