@@ -383,14 +383,14 @@ namespace TalvoNix.Model.Client.Plugin
             else
                 sb.AppendLine("ClearPreviousSelection=false");
 
-            sb.AppendLine("ClearSelectionOnMissingTag=true");
+            sb.AppendLine("ClearSelectionOnMissingTag=" + (clearPreviousSelection ? "true" : "false"));
 
             sb.Append("tagName=");
             sb.AppendLine(tag.TagName);
             sb.Append("tagValue=");
             sb.AppendLine(tag.TagValue);
 
-            ASCIIEncoding encoding = new ASCIIEncoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             string requestString = sb.ToString();
             byte[] postBytes = encoding.GetBytes(requestString);
 
@@ -546,7 +546,7 @@ namespace TalvoNix.Model.Client.Plugin
                 }
             }
 
-            ASCIIEncoding encoding = new ASCIIEncoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             string requestString = sb.ToString();
             byte[] postBytes = encoding.GetBytes(requestString);
 

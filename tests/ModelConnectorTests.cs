@@ -173,6 +173,8 @@ public class ModelConnectorTests : IDisposable
         Click(Button<CheckBox>("btnToggleSelectInModel"));
         SelectRows("10", "20.10");
         Assert.Equal("Selected: E1, E2, B1, F1, F2 (FrameSelected=false)", LastLine("Selected:"));
+        SelectRows("10.10", "20");
+        Assert.Equal("Selected: E1, E2, F1, F2, S1 (FrameSelected=false)", LastLine("Selected:"));
     }
 
     [Fact]
@@ -232,11 +234,13 @@ public class ModelConnectorTests : IDisposable
     public void PopulateModelCbs_SendsTheSelectionWithItsAncestorsAndDescendantsToTheModel()
     {
         StartModel();
+        Item("20.20").Description = "Dalles béton";
         SelectRows("20.20");
         Click(Button<Button>("btnPopulateModelCBS"));
 
         Assert.Equal(new[] { UIContent.SuccessExclamation }, mModals.Select(form => form.Text));
         Assert.Equal("DTOs: Estimate, 20, 20.20, 20.20.10, 20.20.20", LastLine("DTOs:"));
+        Assert.Contains("DtoName=20.20; DtoDescription=Dalles béton;", Output.ToString());
         Assert.Equal("CBS 20.20.20 given to: S2", LastLine("CBS 20.20.20"));
 
         string[] synced = null;

@@ -57,7 +57,7 @@ namespace ModelViewer
                     return; // stopped
                 }
                 string request = new StreamReader(context.Request.InputStream).ReadToEnd();
-                byte[] answer = Encoding.ASCII.GetBytes(Answer(request));
+                byte[] answer = Encoding.UTF8.GetBytes(Answer(request));
                 context.Response.ContentLength64 = answer.Length;
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
                 context.Response.Close();
