@@ -179,12 +179,12 @@ namespace TalvoNix.Model.Client.Plugin
             if (gridView == null)
                 return;
 
-            IEditableObject[] sObjects = gridView.GridControlEx.GetSelectedRows();
-            if (sObjects == null)
+            IEditableObject[] selectedObjects = gridView.GridControlEx.GetSelectedRows();
+            if (selectedObjects == null)
                 return;
 
             bool clearPrevious = true;
-            foreach (CostItem ci in sObjects.OfType<CostItem>())
+            foreach (CostItem ci in selectedObjects.OfType<CostItem>())
             {
                 SelectCostItemInModel(ci, clearPrevious);
                 clearPrevious = false;
@@ -715,14 +715,14 @@ namespace TalvoNix.Model.Client.Plugin
                 {
                     if (form.IsCostItemChecked(originalItem[0]))
                     {
-                        List<CostItem> triggeredCostItem = ((CostItemFactory)CostItemFactory.GetFactory())
+                        List<CostItem> matchingCostItems = ((CostItemFactory)CostItemFactory.GetFactory())
                             .GetBusinessObjects(ea.Job)
                             .Cast<CostItem>()
                             .Where((CostItem ci) => { return ci.WbsCode.Equals(originalItem[0]); }).ToList<CostItem>();
 
-                        if (triggeredCostItem.Count() > 0)
+                        if (matchingCostItems.Count() > 0)
                         {
-                            CostItem ci = triggeredCostItem[0];
+                            CostItem ci = matchingCostItems[0];
                             if (ci.WbsCode.Equals(originalItem[0]))
                             {
                                 double modelQty = Convert.ToDouble(originalItem[2]);
