@@ -718,7 +718,7 @@ namespace TalvoNix.Model.Client.Plugin
                         List<CostItem> matchingCostItems = ((CostItemFactory)CostItemFactory.GetFactory())
                             .GetBusinessObjects(ea.Job)
                             .Cast<CostItem>()
-                            .Where((CostItem ci) => { return ci.WbsCode.Equals(originalItem[0]); }).ToList<CostItem>();
+                            .Where(ci => ci.WbsCode.Equals(originalItem[0])).ToList();
 
                         if (matchingCostItems.Count() > 0)
                         {
@@ -728,13 +728,12 @@ namespace TalvoNix.Model.Client.Plugin
                                 double modelQty = Convert.ToDouble(originalItem[2]);
 
                                 Quantity qty = new Quantity(ci, modelQty, ViewDependentValueType.UnitsBase);
-                                bool b;
                                 CostItemFactory.GetFactory().ProcessDataColumnEvent(
                                     ci,
                                     "TakeOffQuantity",
                                     qty,
                                     InputSource.FromBom,
-                                    out b);
+                                    out _);
                             }
                         }
                         else
@@ -907,9 +906,7 @@ namespace TalvoNix.Model.Client.Plugin
 
         private static Form GetForm(BusinessObjectActionEventArgs e)
         {
-            Form form = e.Grid?.FindForm() as Form;
-
-            return (form != null ? form : e.GetMainDialog());
+            return e.Grid?.FindForm() ?? e.GetMainDialog();
         }
     }
 }
